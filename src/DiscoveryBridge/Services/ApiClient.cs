@@ -194,7 +194,7 @@ public class ApiClient
         try
         {
             var json = JsonConvert.SerializeObject(update, Json);
-            var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Patch,
+            var response = await SendAsync(() => new HttpRequestMessage(new HttpMethod("PATCH"),
                 $"{_apiUrl}/api/discovery/actions/{actionId}")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json")
