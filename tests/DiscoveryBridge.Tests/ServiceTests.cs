@@ -15,20 +15,13 @@ public class ServiceRun : IDisposable
 
     public ServiceRun()
     {
-        if (Environment.GetEnvironmentVariable("DISCOVERYBRIDGE_TESTNET") != "1")
-        {
-            throw new InvalidOperationException("Test da eseguire solo dentro stubs/testnet: non si scansiona la rete vera");
-        }
-
+        Stubs.RequireTestnet();
         var apiUrl = Stubs.StartRmmServer(Folder, out var server);
         Stubs.WriteCredentials(Path.Combine(Folder, "config"));
         var exe = Path.Combine(AppContext.BaseDirectory, "DiscoveryBridge.exe");
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(exe)!, "appsettings.json"), $"{{ \"ApiUrl\": \"{apiUrl}\" }}");
 
-        var psi = new ProcessStartInfo("mono", $"\"{exe}\"") { WorkingDirectory = Folder, UseShellExecute = false };
-        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Folder, "config");
-        psi.EnvironmentVariables["PATH"] = Path.Combine(Stubs.Root, "stubs") + ":" + psi.EnvironmentVariables["PATH"];
-        using var bridge = Process.Start(psi)!;
+        using var bridge = Process.Start(Stubs.Program("mono", $"\"{exe}\"", Folder))!;
         try
         {
             var deadline = DateTime.UtcNow.AddSeconds(90);

@@ -20,6 +20,25 @@ public static class Stubs
         return dir;
     }
 
+    /// <summary>Il Worker scansiona le sottoreti delle schede di rete: fuori da stubs/testnet toccherebbe la rete vera.</summary>
+    public static void RequireTestnet()
+    {
+        if (Environment.GetEnvironmentVariable("DISCOVERYBRIDGE_TESTNET") != "1")
+        {
+            throw new InvalidOperationException("Test da eseguire solo dentro stubs/testnet: non si scansiona la rete vera");
+        }
+    }
+
+    /// <summary>Il programma avviato nella cartella del test, con stubs/ in testa al PATH e stato e credenziali nella cartella.</summary>
+    public static ProcessStartInfo Program(string fileName, string arguments, string folder)
+    {
+        var psi = new ProcessStartInfo(fileName, arguments) { WorkingDirectory = folder, UseShellExecute = false };
+        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, "config");
+        psi.EnvironmentVariables["SC_STATE"] = Path.Combine(folder, "sc");
+        psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + psi.EnvironmentVariables["PATH"];
+        return psi;
+    }
+
     public static string NewTempFolder()
     {
         var path = Path.Combine(Path.GetTempPath(), "dbridge-test-" + Guid.NewGuid().ToString("N"));
