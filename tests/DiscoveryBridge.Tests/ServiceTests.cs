@@ -19,7 +19,7 @@ public class ServiceRun : IDisposable
         var apiUrl = Stubs.StartRmmServer(Folder, out var server);
         Stubs.WriteCredentials(Path.Combine(Folder, "config"));
         var exe = Path.Combine(AppContext.BaseDirectory, "DiscoveryBridge.exe");
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(exe)!, "appsettings.json"), $"{{ \"ApiUrl\": \"{apiUrl}\" }}");
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), $"{{ \"ApiUrl\": \"{apiUrl}\" }}");
 
         using var bridge = Process.Start(Stubs.Program("mono", $"\"{exe}\"", Folder))!;
         try
