@@ -258,7 +258,12 @@ static void RunUninstall(string targetFolder, bool isSilent)
         Process.Start(stopPsi)?.WaitForExit();
 
         var deletePsi = new ProcessStartInfo("sc.exe", "delete WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(deletePsi)?.WaitForExit();
+        var deleteProc = Process.Start(deletePsi);
+        deleteProc?.WaitForExit();
+        if (deleteProc?.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"sc.exe delete terminato con codice {deleteProc?.ExitCode}");
+        }
 
         if (!isSilent)
         {
@@ -272,5 +277,13 @@ static void RunUninstall(string targetFolder, bool isSilent)
     catch (Exception ex)
     {
         Log.Error(ex, "Uninstallation failed");
+        if (!isSilent)
+        {
+            MessageBox.Show(
+                "Errore durante la disinstallazione: " + ex.Message,
+                "Errore",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+        }
     }
 }

@@ -40,6 +40,14 @@ public class InstallTests
 
         Run(exe, "--uninstall --silent", folder);
         Assert.False(Directory.Exists(service));
+
+        // Il servizio non c'è più: sc delete fallisce e la disinstallazione non risulta riuscita
+        var again = Stubs.Program(exe, "--uninstall --silent", folder);
+        again.RedirectStandardOutput = true;
+        using (var process = Process.Start(again)!)
+        {
+            Assert.Contains("Uninstallation failed", process.StandardOutput.ReadToEnd());
+        }
         Directory.Delete(folder, true);
     }
 }
