@@ -200,31 +200,31 @@ static void RunInstall(string targetFolder, bool isSilent)
         bool isInstalled = checkProc?.ExitCode == 0 && checkOutput.Contains("SERVICE_NAME");
         if (!isInstalled)
         {
-            var createProc = new ProcessStartInfo
+            var createPsi = new ProcessStartInfo
             {
                 FileName = "sc.exe",
                 Arguments = $"create WelsaTiaDiscoveryBridge binPath= \"{dest}\" start= auto obj= LocalSystem",
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            Process.Start(createProc)?.WaitForExit();
+            Process.Start(createPsi)?.WaitForExit();
         }
         else
         {
-            var configProc = new ProcessStartInfo
+            var configPsi = new ProcessStartInfo
             {
                 FileName = "sc.exe",
                 Arguments = $"config WelsaTiaDiscoveryBridge binPath= \"{dest}\"",
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            Process.Start(configProc)?.WaitForExit();
+            Process.Start(configPsi)?.WaitForExit();
         }
 
         // 4. Start service
         Log.Information("Starting service...");
-        var startProc = new ProcessStartInfo("sc.exe", "start WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(startProc)?.WaitForExit();
+        var startPsi = new ProcessStartInfo("sc.exe", "start WelsaTiaDiscoveryBridge") { UseShellExecute = false, CreateNoWindow = true };
+        Process.Start(startPsi)?.WaitForExit();
 
         if (!isSilent)
         {
