@@ -137,7 +137,7 @@ public class ApiClient
     // Report di discovery e azioni in attesa
     // =========================================================================
 
-    private static readonly JsonSerializerSettings Json = new()
+    private static readonly JsonSerializerSettings JsonSettings = new()
     {
         ContractResolver = new CamelCasePropertyNamesContractResolver(),
         NullValueHandling = NullValueHandling.Ignore
@@ -150,7 +150,7 @@ public class ApiClient
             report.DeviceId = _deviceId;
             report.ClientId = _clientId ?? string.Empty;
 
-            var json = JsonConvert.SerializeObject(report, Json);
+            var json = JsonConvert.SerializeObject(report, JsonSettings);
             var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, $"{_apiUrl}/api/discovery/report")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json")
@@ -193,7 +193,7 @@ public class ApiClient
     {
         try
         {
-            var json = JsonConvert.SerializeObject(update, Json);
+            var json = JsonConvert.SerializeObject(update, JsonSettings);
             var response = await SendAsync(() => new HttpRequestMessage(new HttpMethod("PATCH"),
                 $"{_apiUrl}/api/discovery/actions/{actionId}")
             {
